@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace SynACK.Tests
+{
+    /// <summary>
+    /// Makes inputs as the encrypting side would, so that the decrypter meets the real layout.
+    /// </summary>
+    static class Encryptor
+    {
+        public const uint RSA_BLOCK_MAGIC = 0xFA3EC9D8;
+
+        public static readonly RSACryptoServiceProvider Victim = NewKey();
+
+        public static RSACryptoServiceProvider NewKey()
+        {
+            return new RSACryptoServiceProvider(2048);
+        }
+
+        public static byte[] RsaBlock(RSA publicKey, byte[] aesKey, uint size, uint magic = RSA_BLOCK_MAGIC)
+        {
+            byte[] block = BitConverter.GetBytes(magic).Concat(aesKey).Concat(BitConverter.GetBytes(size)).ToArray();
+            return publicKey.Encrypt(block, RSAEncryptionPadding.Pkcs1);
+        }
+
+        /// <summary>
+        /// AES-256-ECB over the whole blocks of the content, the tail left plain, then the
+        /// 794-byte footer.
+        /// </summary>
+        public static byte[] EncryptFile(byte[] content, RSA victim, uint keyId, uint magic = RSA_BLOCK_MAGIC)
+        {
+            using (Aes aes = Aes.Create())
+            using (var stream = new MemoryStream())
+            using (var writer = new BinaryWriter(stream))
+            {
+                int whole = content.Length / 16 * 16;
+                writer.Write(aes.EncryptEcb(content.AsSpan(0, whole), PaddingMode.None));
+                writer.Write(content, whole, content.Length - whole);
+                writer.Write(0xAE871C35);
+                writer.Write(0x8FEC21D9);
+                writer.Write(keyId);
+                writer.Write(256);
+                writer.Write(Encoding.Unicode.GetBytes("report.docx".PadRight(261, '\0')));
+                writer.Write(RsaBlock(victim, aes.Key, (uint)content.Length, magic));
+                return stream.ToArray();
+            }
+        }
+    }
+}
