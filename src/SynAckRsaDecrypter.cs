@@ -177,7 +177,7 @@ namespace SynACK
                 ms.Read(temp, 0, 42);
                 KeyBlock.wszUserName = Encoding.Unicode.GetString(temp).TrimEnd('\0');
                 ms.Read(temp, 0, 21);
-                KeyBlock.szBuildID = Encoding.UTF8.GetString(temp).TrimEnd('\0');
+                KeyBlock.szBuildID = Encoding.UTF8.GetString(temp, 0, 21).TrimEnd('\0');
                 KeyBlock.WindowsVersion = (byte)ms.ReadByte();
                 KeyBlock.ipAddress = Tools.ReadDword(ms);
                 KeyBlock.dwTimeStamp = Tools.ReadDword(ms);
@@ -239,7 +239,9 @@ namespace SynACK
             Encoding.ASCII.GetBytes("MASTER_RSA_KEY_13_PLACEHOLDER"),
             Encoding.ASCII.GetBytes("MASTER_RSA_KEY_14_PLACEHOLDER"),
             Encoding.ASCII.GetBytes("MASTER_RSA_KEY_15_PLACEHOLDER"),
-            Encoding.ASCII.GetBytes("MASTER_RSA_KEY_16_PLACEHOLDER")
+            Encoding.ASCII.GetBytes("MASTER_RSA_KEY_16_PLACEHOLDER"),
+            // A stand-in master key made for this project; the real master keys go where the placeholders are.
+            Convert.FromBase64String("BwIAAACkAABSU0EyAAgAAAEAAQDbwDzP5E9EglUlEc7i4m6r8Zs7hDnyOOaloluPyXVXSHuV3pFX8JkTtFaB6+ruEDWD9m2gXbb26hsssuhkyGi+bFKaVoClZ84gG63qZltd/PubTU4vlGm4eciYWbOis+QYULT8NgB1sK2ALc0QiCaUOZP6TWH6T0rkSG9IpuLe6XjGIHlC1caV2U5CHMezY5wPIORe1gMNb+XCnBPhTZmHr7qrtoSLI4rzzNepc0O9/NGj+smKVu4bLJ7NW3uV3LU/2azJUMr1DiZmL1A+Ndedrk8nxOq5M27Q/yFtnQ4MsDed6shEfBy78jfSW5+erwZZUlroj+upbcXvS0+ypnKZ53u3Q4a+KU3f4ikGOLAgsEh8b2F1BM/EWZ1Em2iJUMV5aDa0Ii9988QPpp0WamkAkExHqyd7p/gDyNTIOa0JeOEbuWTI+KK7K2aZGgJw7fyeUI+hh2tkXTbTr8gi9bo1QKzKb9g2/eGRkbQ4DVLEDH+UBIsjz2qO2JOcdEyaCtTtFKfDjW7zVypnP9NjXEzOa+Ipdu4QumeF01axgEZ4+gQ17P1+PHW8M6E6wDgZvwvsDTkrVUeyYPSHwi9a/Kw4kGGBhnmdn7IQxPRhf+/S6Hd462ep5z//oQcLIK1SKVPTJyP2sDFMyNoAJuYIcjakDD1Rgtac6n0iAn94jWNCubd0ql0d3ypT3rKbfkSSrGEjnVxFfXWXBtW8wdEISXDHTu4DZW7fjl4rInNsg4ILqC2Ax6oKdnwpievGtBchT15q8Wmcc91FqtOf45FxMNGkokHwTna7y/AyhX+s8TWzWYgFNheK9PXGUzqZwTAqfiwFZdyXeKCFMzBZSKAtBc5S3eJaFBfGnfR/QXp8XFWscNez/gWvhS0oZ3NM5FMXe33192ay+uC5Q6nQRoxkXqVCiq+EBCQN1yLUt0ML1P3D3UVIQhbv/Kx6BGhVqNyNDUIzVtAgQsArMzjWEfmXS8WS4tu/CHGpItarf12l4LfjBB+dPWTgZKJ0WMreNbDOsSRLge3fr+CaTkuSgs7QsKbfMcxVvdH5abmW++DtUHZPC3rPFxypejHXKKZ5VuROS+b2/8S775p53mXA0oW2m7Lc/0dJozy5RRfsUCybCYD0gL0kJRvjQYfvvZN+FLqdjHFKPr+4umF/5evOozCVsQ74vTc0d1pgCQFjquxEsozDMVl7oEMd7CDMWzVokTM4YBiw0shU0Q7Fzx8Iz6IYGIcr+ygtu9s3GEHGAVwKwPusRBnx+MH79Clqf+Jp9ByThEiunGUgSVny7Q+JzgSaJKIn4Cu9FZHrjQEKkQUgz+NCp8yt9QXea7XatBKmdD73f7KDVJbr4M8Cl98VUSg1CJclhizbe3Uhsi8YOD4OQn6zwfLAslRXF3TcCnrUi7l64rNZOFqsVj4VHdBlqoq2AqEfgW1mf53WADRZ/OFkf9KE6pZxvSkB3sMbMXBldbrjJKVuzbImOu3pP2RGzdDA2E2ElAIEqPn5Fd3/9V4vZIMCL3zMi1UVGLfImwRMJeWtbw4=")
         };
     }
 }

@@ -84,6 +84,8 @@ namespace DecrypterComponents
 
     public static class Crypto
     {
+        // The RSA helpers answer null, never throw, for a key that won't load or doesn't fit, so
+        // that the caller can go on to the next key.
         public static byte[] DecryptCryptoRSA(byte[] block, byte[] cspBlob)
         {
             try
@@ -94,7 +96,7 @@ namespace DecrypterComponents
                     return rsa.Decrypt(block, RSAEncryptionPadding.Pkcs1);
                 }
             }
-            catch (CryptographicException) { return null; }
+            catch { return null; }
         }
 
         public static byte[] DecryptRsaAsn1(byte[] block, byte[] derKey)
@@ -107,7 +109,7 @@ namespace DecrypterComponents
                     return rsa.Decrypt(block, RSAEncryptionPadding.Pkcs1);
                 }
             }
-            catch (CryptographicException) { return null; }
+            catch { return null; }
         }
 
         /// <summary>

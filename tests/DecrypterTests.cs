@@ -1,6 +1,7 @@
 using DecrypterComponents;
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using Xunit;
 
@@ -14,17 +15,34 @@ namespace SynACK.Tests
 
         readonly SynAckRsaDecrypter Decrypter = new SynAckRsaDecrypter(new BaseConfig());
 
-        static BaseKeyFile KeyFile(byte[] key, uint keyId)
+        /// <summary>
+        /// Reaches the master key list, whose stand-in entry is the last, and the parsed key block.
+        /// </summary>
+        class MasterKeys : SynAckRsaDecrypter
         {
-            return new BaseKeyFile { ["Key"] = key, ["ID"] = BitConverter.GetBytes(keyId) };
+            public MasterKeys() : base(new BaseConfig()) { }
+
+            public static RSA StandIn()
+            {
+                var rsa = new RSACryptoServiceProvider();
+                rsa.ImportCspBlob(MasterRsaKeys.Last());
+                return rsa;
+            }
+
+            public string BuildId(string note) => GetKeyBlock(note, MasterRsaKeys).szBuildID;
         }
 
-        internal static byte[] Decrypt(SynAckRsaDecrypter decrypter, byte[] encrypted, BaseKeyFile keyFile)
+        static BaseKeyFile KeyFile(byte[] key, byte[] id)
+        {
+            return new BaseKeyFile { ["Key"] = key, ["ID"] = id };
+        }
+
+        byte[] Decrypt(byte[] encrypted, BaseKeyFile keyFile)
         {
             using (var input = new MemoryStream(encrypted))
             using (var output = new MemoryStream())
             {
-                decrypter.DecryptStream(input, output, "report.docx", keyFile);
+                Decrypter.DecryptStream(input, output, "report.docx", keyFile);
                 return output.ToArray();
             }
         }
@@ -32,14 +50,9 @@ namespace SynACK.Tests
         [Fact]
         public void FileIsSupportedTellsAnEncryptedFileFromOthers()
         {
-            string encrypted = Path.GetTempFileName(), plain = Path.GetTempFileName(), small = Path.GetTempFileName();
-            File.WriteAllBytes(encrypted, Encryptor.EncryptFile(Content, Encryptor.Victim, KeyId));
-            File.WriteAllBytes(plain, Content);
-            File.WriteAllBytes(small, new byte[100]);
-
-            Assert.True(Decrypter.FileIsSupported(encrypted));
-            Assert.False(Decrypter.FileIsSupported(plain));
-            Assert.False(Decrypter.FileIsSupported(small));
+            Assert.True(Decrypter.FileIsSupported(Encryptor.TempFile(Encryptor.EncryptFile(Content, Encryptor.Victim, KeyId))));
+            Assert.False(Decrypter.FileIsSupported(Encryptor.TempFile(Content)));
+            Assert.False(Decrypter.FileIsSupported(Encryptor.TempFile(new byte[100])));
         }
 
         [Theory]
@@ -50,25 +63,53 @@ namespace SynACK.Tests
             byte[] key = derKey ? Encryptor.Victim.ExportRSAPrivateKey() : Encryptor.Victim.ExportCspBlob(true);
             byte[] encrypted = Encryptor.EncryptFile(Content, Encryptor.Victim, KeyId);
 
-            Assert.Equal(Content, Decrypt(Decrypter, encrypted, KeyFile(key, KeyId)));
+            Assert.Equal(Content, Decrypt(encrypted, KeyFile(key, BitConverter.GetBytes(KeyId))));
         }
 
         [Fact]
         public void DecryptStreamRefusesWhatDoesNotFit()
         {
-            byte[] key = Encryptor.Victim.ExportCspBlob(true);
+            byte[] key = Encryptor.Victim.ExportCspBlob(true), id = BitConverter.GetBytes(KeyId);
             byte[] encrypted = Encryptor.EncryptFile(Content, Encryptor.Victim, KeyId);
             byte[] brokenFooter = (byte[])encrypted.Clone();
             brokenFooter[brokenFooter.Length - 794] ^= 1;
 
             void Fails(string message, byte[] file, BaseKeyFile keyFile)
             {
-                Assert.Equal(message, Assert.Throws<DecryptFailedException>(() => Decrypt(Decrypter, file, keyFile)).Message);
+                Assert.Equal(message, Assert.Throws<DecryptFailedException>(() => Decrypt(file, keyFile)).Message);
             }
-            Fails("Wrong ID", encrypted, KeyFile(key, KeyId + 1));
-            Fails("Invalid file footer", brokenFooter, KeyFile(key, KeyId));
-            Fails("Invalid RSA key", encrypted, KeyFile(Encryptor.NewKey().ExportCspBlob(true), KeyId));
-            Fails("Invalid decryption of the RSA block", Encryptor.EncryptFile(Content, Encryptor.Victim, KeyId, 0xDEADBEEF), KeyFile(key, KeyId));
+            Fails("Wrong ID", encrypted, KeyFile(key, BitConverter.GetBytes(KeyId + 1)));
+            Fails("Invalid file footer", brokenFooter, KeyFile(key, id));
+            Fails("Invalid RSA key", encrypted, KeyFile(Encryptor.NewKey().ExportCspBlob(true), id));
+            Fails("Invalid decryption of the RSA block", Encryptor.EncryptFile(Content, Encryptor.Victim, KeyId, 0xDEADBEEF), KeyFile(key, id));
+        }
+
+        [Fact]
+        public void GetParamsRecoversTheVictimsKeyFromTheNote()
+        {
+            byte[] victimKey = Encryptor.Victim.ExportCspBlob(true);
+            string note = Encryptor.WriteNote(MasterKeys.StandIn(), victimKey, KeyId);
+
+            Assert.True(Decrypter.IsValidRansomNote(note));
+            var keys = Decrypter.GetParams(null, null, note);
+            Assert.Equal(victimKey, keys.Key);
+            Assert.Equal(BitConverter.GetBytes(KeyId), keys.ID);
+            Assert.Equal(Content, Decrypt(Encryptor.EncryptFile(Content, Encryptor.Victim, KeyId), KeyFile(keys.Key, keys.ID)));
+            // The build ID follows a longer user name in the same buffer.
+            Assert.Equal("build-7", new MasterKeys().BuildId(note));
+        }
+
+        [Fact]
+        public void NotesWithoutAKeyBlockForTheMasterKeysAreRefused()
+        {
+            string noKeyBlock = Encryptor.TempFile(System.Text.Encoding.ASCII.GetBytes("All your files are encrypted.\r\nWrite to us.\r\n"));
+            string otherMaster = Encryptor.WriteNote(Encryptor.NewKey(), Encryptor.Victim.ExportCspBlob(true), KeyId);
+
+            foreach (string note in new[] { noKeyBlock, otherMaster })
+            {
+                Assert.False(Decrypter.IsValidRansomNote(note));
+                Assert.Throws<DecryptFailedException>(() => Decrypter.GetParams(null, null, note));
+            }
         }
     }
 }

@@ -48,5 +48,36 @@ namespace SynACK.Tests
                 return stream.ToArray();
             }
         }
+
+        public static string TempFile(byte[] bytes)
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, bytes);
+            return path;
+        }
+
+        /// <summary>
+        /// Writes a note: the 1556-byte key block for the victim's private key, AES-encrypted with
+        /// zero padding, its RSA block for the master key behind it, in base64 lines between
+        /// lines of prose.
+        /// </summary>
+        public static string WriteNote(RSA master, byte[] victimKey, uint keyId)
+        {
+            byte[] layout = new byte[1556];
+            Encoding.Unicode.GetBytes("WORKGROUP").CopyTo(layout, 0);
+            Encoding.Unicode.GetBytes("DESKTOP-4711").CopyTo(layout, 32);
+            Encoding.Unicode.GetBytes("Administrator").CopyTo(layout, 64);
+            Encoding.UTF8.GetBytes("build-7").CopyTo(layout, 106);
+            BitConverter.GetBytes(keyId).CopyTo(layout, 136);
+            victimKey.CopyTo(layout, 140);
+            BitConverter.GetBytes(victimKey.Length).CopyTo(layout, 1552);
+
+            using (Aes aes = Aes.Create())
+            {
+                byte[] keyBlock = aes.EncryptEcb(layout, PaddingMode.Zeros).Concat(RsaBlock(master, aes.Key, 1556)).ToArray();
+                string lines = string.Concat(Convert.ToBase64String(keyBlock).Chunk(64).Select(line => new string(line) + "\r\n"));
+                return TempFile(Encoding.ASCII.GetBytes("All your files are encrypted.\r\n\r\n" + lines + "\r\nSend this key to us.\r\n"));
+            }
+        }
     }
 }
