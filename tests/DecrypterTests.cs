@@ -111,5 +111,18 @@ namespace SynACK.Tests
                 Assert.Throws<DecryptFailedException>(() => Decrypter.GetParams(null, null, note));
             }
         }
+
+        [Fact]
+        public void TheStartDecryptsTheFilesOfAValidNote()
+        {
+            string note = Encryptor.WriteNote(MasterKeys.StandIn(), Encryptor.Victim.ExportCspBlob(true), KeyId);
+            string encrypted = Encryptor.TempFile(Encryptor.EncryptFile(Content, Encryptor.Victim, KeyId));
+            string plain = Encryptor.TempFile(Content);
+
+            Assert.Equal(0, Program.Main(new[] { note, encrypted, plain }));
+            Assert.Equal(Content, File.ReadAllBytes(encrypted + ".decrypted"));
+            Assert.False(File.Exists(plain + ".decrypted"));
+            Assert.Equal(1, Program.Main(new[] { plain, encrypted }));
+        }
     }
 }
