@@ -80,7 +80,7 @@ namespace SynACK.Tests
             }
             Fails("Wrong ID", encrypted, KeyFile(key, BitConverter.GetBytes(KeyId + 1)));
             Fails("Invalid file footer", brokenFooter, KeyFile(key, id));
-            Fails("Invalid RSA key", encrypted, KeyFile(Encryptor.NewKey().ExportCspBlob(true), id));
+            Fails("Invalid RSA key", encrypted, KeyFile(new RSACryptoServiceProvider(2048).ExportCspBlob(true), id));
             Fails("Invalid decryption of the RSA block", Encryptor.EncryptFile(Content, Encryptor.Victim, KeyId, 0xDEADBEEF), KeyFile(key, id));
         }
 
@@ -103,7 +103,7 @@ namespace SynACK.Tests
         public void NotesWithoutAKeyBlockForTheMasterKeysAreRefused()
         {
             string noKeyBlock = Encryptor.TempFile(System.Text.Encoding.ASCII.GetBytes("All your files are encrypted.\r\nWrite to us.\r\n"));
-            string otherMaster = Encryptor.WriteNote(Encryptor.NewKey(), Encryptor.Victim.ExportCspBlob(true), KeyId);
+            string otherMaster = Encryptor.WriteNote(new RSACryptoServiceProvider(2048), Encryptor.Victim.ExportCspBlob(true), KeyId);
 
             foreach (string note in new[] { noKeyBlock, otherMaster })
             {

@@ -13,14 +13,9 @@ namespace SynACK.Tests
     {
         public const uint RSA_BLOCK_MAGIC = 0xFA3EC9D8;
 
-        public static readonly RSACryptoServiceProvider Victim = NewKey();
+        public static readonly RSACryptoServiceProvider Victim = new RSACryptoServiceProvider(2048);
 
-        public static RSACryptoServiceProvider NewKey()
-        {
-            return new RSACryptoServiceProvider(2048);
-        }
-
-        public static byte[] RsaBlock(RSA publicKey, byte[] aesKey, uint size, uint magic = RSA_BLOCK_MAGIC)
+        static byte[] RsaBlock(RSA publicKey, byte[] aesKey, uint size, uint magic = RSA_BLOCK_MAGIC)
         {
             byte[] block = BitConverter.GetBytes(magic).Concat(aesKey).Concat(BitConverter.GetBytes(size)).ToArray();
             return publicKey.Encrypt(block, RSAEncryptionPadding.Pkcs1);
