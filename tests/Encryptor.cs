@@ -11,7 +11,7 @@ namespace SynACK.Tests
     /// </summary>
     static class Encryptor
     {
-        public const uint RSA_BLOCK_MAGIC = 0xFA3EC9D8;
+        const uint RSA_BLOCK_MAGIC = 0xFA3EC9D8;
 
         public static readonly RSACryptoServiceProvider Victim = new RSACryptoServiceProvider(2048);
 
