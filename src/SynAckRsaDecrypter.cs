@@ -31,7 +31,7 @@ namespace SynACK
         {
             // The first 8 bytes of the footer are the two magic dwords. A null result counts as
             // unsupported.
-            byte[] magic = Tools.ReadPartOfFile(filepath, -FILE_BLOCK_LEN, 8);
+            byte[] magic = Tools.ReadPartOfFile(filepath, -FILE_BLOCK_LEN, MagicBytes.Length);
             return (null != magic) && MagicBytes.SequenceEqual(magic);
         }
 
@@ -62,7 +62,7 @@ namespace SynACK
             // The ID is compared before any RSA work, so a key file for another victim fails
             // quickly with "Wrong ID".
             if (FileBlock.dwKeyID != BitConverter.ToUInt32(keyFile["ID"], 0))
-                throw new DecrypterComponents.DecryptFailedException("Wrong ID");
+                throw new DecryptFailedException("Wrong ID");
 
             RSA_BLOCK RsaBlock = DecryptRsaBlock(FileBlock.Block, new List<byte[]> { keyFile["Key"] });
 
@@ -98,7 +98,7 @@ namespace SynACK
                 // used.
                 if (null != decrypted) break;
             }
-            if (null == decrypted) throw new DecrypterComponents.DecryptFailedException("Invalid RSA key");
+            if (null == decrypted) throw new DecryptFailedException("Invalid RSA key");
             using (var ms = new MemoryStream(decrypted))
             {
                 RsaBlock.dwMagic = Tools.ReadDword(ms);
@@ -108,7 +108,7 @@ namespace SynACK
 
             // The magic check catches a key that decrypted without error but gave garbage.
             if (RsaBlock.dwMagic != RSA_BLOCK_MAGIC)
-                throw new DecrypterComponents.DecryptFailedException("Invalid decryption of the RSA block");
+                throw new DecryptFailedException("Invalid decryption of the RSA block");
 
             return RsaBlock;
         }
@@ -136,7 +136,7 @@ namespace SynACK
             // All fields are read before validation, so a bad footer still moves the stream
             // position.
             if (FileBlock.dwMagic1 != FILE_BLOCK_MAGIC1 || FileBlock.dwMagic2 != FILE_BLOCK_MAGIC2 || FileBlock.dwBlockSize != RSA_BLOCK_LEN)
-                throw new DecrypterComponents.DecryptFailedException("Invalid file footer");
+                throw new DecryptFailedException("Invalid file footer");
 
             return FileBlock;
         }
@@ -146,7 +146,7 @@ namespace SynACK
             // The key block is at least four lines of 4 to 80 base64 characters, each ending in a
             // line break.
             var M = Regex.Match(File.ReadAllText(ransomNotePath), KEY_BLOCK_BASE64);
-            if (!M.Success) throw new DecrypterComponents.DecryptFailedException("Unable to extract encrypted key block");
+            if (!M.Success) throw new DecryptFailedException("Unable to extract encrypted key block");
 
             byte[] keyBlock = Tools.Base64DecodeBytes(M.Groups[0].Value);
             // The last 256 bytes of the decoded block hold the RSA-wrapped AES key, and everything
