@@ -66,16 +66,16 @@ namespace SynACK
 
             RSA_BLOCK RsaBlock = DecryptRsaBlock(FileBlock.Block, new List<byte[]> { keyFile["Key"] });
 
-            // ReadFileBlock leaves the position inside the footer, and the encrypted content
+            // ReadFileBlock leaves the position at the end of the file, and the encrypted content
             // starts at offset 0.
             inputStream.Seek(0, SeekOrigin.Begin);
 
-            using (AesManaged Aes = new AesManaged
+            using (AesManaged aes = new AesManaged
             {
                 Key = RsaBlock.AesKey,
                 Mode = CipherMode.ECB,
                 Padding = PaddingMode.None
-            }) Crypto.DecryptSymmetricAlgorithmWithLimit(inputStream, outputStream, Aes.CreateDecryptor(), RsaBlock.dwSize, Aes.BlockSize / 8);
+            }) Crypto.DecryptSymmetricAlgorithmWithLimit(inputStream, outputStream, aes.CreateDecryptor(), RsaBlock.dwSize, aes.BlockSize / 8);
             // The output is the input length minus the footer, so 10,794 bytes in gives 10,000
             // out.
             outputStream.SetLength(inputStream.Length - FILE_BLOCK_LEN);
@@ -145,10 +145,10 @@ namespace SynACK
         {
             // The key block is at least four lines of 4 to 80 base64 characters, each ending in a
             // line break.
-            var M = Regex.Match(File.ReadAllText(ransomNotePath), KEY_BLOCK_BASE64);
-            if (!M.Success) throw new DecryptFailedException("Unable to extract encrypted key block");
+            var match = Regex.Match(File.ReadAllText(ransomNotePath), KEY_BLOCK_BASE64);
+            if (!match.Success) throw new DecryptFailedException("Unable to extract encrypted key block");
 
-            byte[] keyBlock = Tools.Base64DecodeBytes(M.Groups[0].Value);
+            byte[] keyBlock = Tools.Base64DecodeBytes(match.Groups[0].Value);
             // The last 256 bytes of the decoded block hold the RSA-wrapped AES key, and everything
             // before them is the AES-encrypted payload.
             var RsaBlock = DecryptRsaBlock(keyBlock.Skip(keyBlock.Length - RSA_BLOCK_LEN).ToArray(), keyBlobs);
